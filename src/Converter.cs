@@ -10,15 +10,12 @@ using System.Runtime.Serialization.Formatters.Binary;
 using SeasonWorkshop.BookCore;
 using SeasonWorkshop.BookCore.Book.Data;
 using SeasonWorkshop.BookCore.Book.View;
-using SeasonWorkshop.BookCore.Book.Gallery;
 
 using SeasonWorkshop.BookWindows;
-using SeasonWorkshop.BookWindows.Book.Gallery;
 using SeasonWorkshop.BookWindows.BookItem.View;
 using SeasonWorkshop.BookWindows.BookItem.Chart;
 using SeasonWorkshop.BookWindows.BookItem.Report;
 using SeasonWorkshop.BookWindows.BookItem.Schedule;
-using SeasonWorkshop.BookWindows.BookItem.Enquiry;
 using VistaDB;
 
 
