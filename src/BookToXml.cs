@@ -81,6 +81,7 @@ namespace Converter21 {
                                        System.Drawing.Image img = System.Drawing.Image.FromStream(ms);
                                     }
                                     catch (System.Exception) {
+                                       ms.Position = 0;
                                        try {
                                           var ls = fmt.Deserialize(ms) as SeasonWorkshop.BookWindows.Editor.Image.GalleryEditor.ImageInfo[];
                                           if (ls != null && ls.Length > 0) {
