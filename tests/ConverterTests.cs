@@ -39,8 +39,11 @@ public static class Files {
         return doc;
     }
 
-    public static string Texts(XmlNode pNode) {
-        return string.Join("|", pNode.ChildNodes.Cast<XmlNode>().Select(n => n.InnerText));
+    /// <summary>
+    /// The texts of the nodes at pPath below pNode (its child elements by default), joined by "|"
+    /// </summary>
+    public static string Texts(XmlNode pNode, string pPath = "*") {
+        return string.Join("|", pNode.SelectNodes(pPath).Cast<XmlNode>().Select(n => n.InnerText));
     }
 }
 
@@ -87,7 +90,7 @@ public class ConvertTests {
 
         XmlDocument doc = ConvertItem(new SeasonWorkshop.BookWindows.BookItem.Schedule.Schedule { Data = Files.Serialize(data) }, "schedule");
 
-        Assert.Equal(data.GUID + "|1|title|photo|tint|1|0", string.Join("|", doc.DocumentElement.ChildNodes.Cast<XmlNode>().Take(7).Select(n => n.InnerText)));
+        Assert.Equal(data.GUID + "|1|title|photo|tint|1|0", Files.Texts(doc.DocumentElement, "*[position() <= 7]"));
         XmlNodeList labels = doc.SelectNodes("/root/Labels/Label");
         Assert.Equal(2, labels.Count);
         Assert.Equal("Work|W|&Work|" + Color.Red.ToArgb() + "|1|DiagonalCross", Files.Texts(labels[0]));
@@ -167,7 +170,7 @@ public class BookExportTests {
         Assert.Equal("Mine|0|BA==|BQ==", Files.Texts(doc.SelectSingleNode("/root/Layouts/Layout")));
         XmlNodeList dragged = doc.SelectNodes("/root/DragItems/DragItemList/Item");
         Assert.Equal(2, dragged.Count);
-        Assert.Equal("field.price|FieldItem|Price|The price|7", string.Join("|", dragged[0].ChildNodes.Cast<XmlNode>().Take(5).Select(n => n.InnerText)));
+        Assert.Equal("field.price|FieldItem|Price|The price|7", Files.Texts(dragged[0], "*[position() <= 5]"));
         Assert.NotEmpty(dragged[0].SelectSingleNode("LargeImage").InnerText);
         Assert.Equal("button|Button||", Files.Texts(dragged[1]));
         Assert.Null(doc.SelectSingleNode("/root/DragItems/DragItemListBottom"));
@@ -192,12 +195,12 @@ public class BookExportTests {
 
         XmlNodeList fields = doc.SelectNodes("/root/Fields/Field");
         Assert.Equal(4, fields.Count);
-        Assert.Equal("11|5|choice|String|0|None||1|StringListEditor", string.Join("|", fields[0].ChildNodes.Cast<XmlNode>().Take(9).Select(n => n.InnerText)));
-        Assert.Equal("StringListEditor|Yes|True|Y", string.Join("|", fields[0].SelectNodes("FieldControlOptionsCollection/Editor[Class='StringListEditor']//text()").Cast<XmlNode>().Select(n => n.Value)));
-        Assert.Equal("ProgressEditor|red|50", string.Join("|", fields[0].SelectNodes("FieldControlOptionsCollection/Editor[Class='ProgressEditor']//text()").Cast<XmlNode>().Select(n => n.Value)));
-        Assert.Equal("1|c.book|2|id|name|customer_name|tel|phone|[tel]|1|a > 1", string.Join("|", fields[1].SelectNodes("*[starts-with(name(), 'FieldLookup')]//text()").Cast<XmlNode>().Select(n => n.Value)));
-        Assert.Equal("1|A{0000}|yyyy", string.Join("|", fields[2].SelectNodes("FieldDefaultPatternEnabled|FieldDefaultPattern|FieldResetPattern").Cast<XmlNode>().Select(n => n.InnerText)));
-        Assert.Equal("Number|Expression|[a]+1|3|amount|Sum", string.Join("|", fields[3].SelectNodes("FieldType|FieldExpressionType|FieldExpressionString|*[starts-with(name(), 'FieldAggregate')]").Cast<XmlNode>().Select(n => n.InnerText)));
+        Assert.Equal("11|5|choice|String|0|None||1|StringListEditor", Files.Texts(fields[0], "*[position() <= 9]"));
+        Assert.Equal("StringListEditor|Yes|True|Y", Files.Texts(fields[0], "FieldControlOptionsCollection/Editor[Class='StringListEditor']//text()"));
+        Assert.Equal("ProgressEditor|red|50", Files.Texts(fields[0], "FieldControlOptionsCollection/Editor[Class='ProgressEditor']//text()"));
+        Assert.Equal("1|c.book|2|id|name|customer_name|tel|phone|[tel]|1|a > 1", Files.Texts(fields[1], "*[starts-with(name(), 'FieldLookup')]//text()"));
+        Assert.Equal("1|A{0000}|yyyy", Files.Texts(fields[2], "FieldDefaultPatternEnabled|FieldDefaultPattern|FieldResetPattern"));
+        Assert.Equal("Number|Expression|[a]+1|3|amount|Sum", Files.Texts(fields[3], "FieldType|FieldExpressionType|FieldExpressionString|*[starts-with(name(), 'FieldAggregate')]"));
     }
 
     [Fact]
@@ -221,7 +224,7 @@ public class BookExportTests {
         XmlNodeList items = rows[0].SelectNodes("Fields/Field/GalleryItems/GalleryItem");
         Assert.Equal("a.png|AQI=|10|20", Files.Texts(items[0]));
         Assert.Equal("b.png|Aw==|30|40", Files.Texts(items[1]));
-        Assert.Equal("2|photo", string.Join("|", rows[1].SelectNodes(".//text()").Cast<XmlNode>().Select(n => n.Value)));
+        Assert.Equal("2|photo", Files.Texts(rows[1], ".//text()"));
         Assert.Equal("3", Files.Texts(rows[2]).TrimEnd('|'));
     }
 
