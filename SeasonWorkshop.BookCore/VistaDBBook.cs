@@ -48,7 +48,7 @@ namespace SeasonWorkshop.BookCore.VistaDBBook {
                 throw new InvalidDataException("The file holds no book.");
 
             using (MemoryStream ms = new MemoryStream(rows[0].BinaryValue)) {
-                return (Book.Book)new BinaryFormatter().Deserialize(ms);
+                return (Book.Book)new BinaryFormatter { Binder = new BookTypesBinder() }.Deserialize(ms);
             }
         }
     }

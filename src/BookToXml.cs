@@ -77,6 +77,7 @@ namespace Converter21 {
                                  Converter.AddElementString("Name", field, fieldNode);
                                  using (MemoryStream ms = new MemoryStream(fieldValue)) {
                                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter fmt = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                                    fmt.Binder = new SeasonWorkshop.BookCore.BookTypesBinder();
                                     try {
                                        System.Drawing.Image img = System.Drawing.Image.FromStream(ms);
                                     }
@@ -167,6 +168,7 @@ namespace Converter21 {
                      controlOptions = Converter.AddElementString("FieldControlOptionsCollection", "", fieldNode);
                      using (MemoryStream ms = new MemoryStream(controlOptionsBytes)) {
                         System.Runtime.Serialization.Formatters.Binary.BinaryFormatter fmt = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                        fmt.Binder = new SeasonWorkshop.BookCore.BookTypesBinder();
                         object collection = null;
                         try {
                            collection = fmt.Deserialize(ms);
@@ -372,6 +374,7 @@ namespace Converter21 {
 
       private void GenerateDragItem(XmlElement pDragItemsXML, string pKey) {
          System.Runtime.Serialization.Formatters.Binary.BinaryFormatter fmt = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+         fmt.Binder = new SeasonWorkshop.BookCore.BookTypesBinder();
 
          if (_BookObject.BinarySettings[pKey, null] != null) {
             using (MemoryStream ms = new MemoryStream(_BookObject.BinarySettings[pKey, null])) {

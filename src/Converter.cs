@@ -57,6 +57,10 @@ namespace Converter21 {
                     Environment.ExitCode = 1;
                 }
             }
+            else {
+                Common.ShowError(string.Format("Cannot find the file [{0}]!", _InputFile));
+                Environment.ExitCode = 1;
+            }
 
             // 轉換可辨讀的XML格式
             if (b != null) {
@@ -259,6 +263,7 @@ namespace Converter21 {
                 ms.Position = 0;
 
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new BookTypesBinder();
                 object o = bf.Deserialize(ms);
 
                 return o;

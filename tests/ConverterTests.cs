@@ -8,6 +8,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 using System.Xml;
 using Converter21;
 using Mono.Data.Sqlite;
@@ -19,6 +20,7 @@ using SeasonWorkshop.BookWindows.Editor.Number;
 using SeasonWorkshop.BookWindows.Editor.String;
 using SeasonWorkshop.BookWindows.Layout;
 using Xunit;
+using Form = System.Windows.Forms.Form;
 using ImageInfo = SeasonWorkshop.BookWindows.Editor.Image.GalleryEditor.ImageInfo;
 
 public static class Files {
@@ -102,9 +104,31 @@ public class ConvertTests {
         Assert.Equal(0, ConvertItem(new SeasonWorkshop.BookWindows.BookItem.Chart.Chart(), "chart").DocumentElement.ChildNodes.Count);
         Assert.Equal(0, ConvertItem(new SeasonWorkshop.BookWindows.BookItem.Schedule.Schedule(), "view").DocumentElement.ChildNodes.Count);
         Assert.Equal(0, ConvertItem(new SeasonWorkshop.BookWindows.BookItem.View.View(), "enquiry").DocumentElement.ChildNodes.Count);
+    }
 
-        string output = Files.Temp(".xml");
-        new Converter(Files.Temp(".bin"), output, "view").StartConvert();
+    /// <summary>
+    /// Converts on a thread of its own, closing the error dialogs that it shows; gives the exit code that it sets
+    /// </summary>
+    private static int ConvertClosingDialogs(string pInput, string pOutput) {
+        Environment.ExitCode = 0;
+        Thread convert = new Thread(new Converter(pInput, pOutput, "view").StartConvert);
+        convert.Start();
+        while (!convert.Join(100)) {
+            foreach (Form dialog in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList()) dialog.BeginInvoke(new Action(dialog.Close));
+        }
+        int exitCode = Environment.ExitCode;
+        Environment.ExitCode = 0;
+        return exitCode;
+    }
+
+    [Fact]
+    public void MissingInputOrAnotherTypeIsAnErrorWithExitCodeOne() {
+        string output = Files.Temp(".xml"), foreign = Files.Temp(".bin");
+        Assert.Equal(1, ConvertClosingDialogs(Files.Temp(".bin"), output));
+        Assert.False(File.Exists(output));
+
+        File.WriteAllBytes(foreign, Files.Serialize(new Version(1, 2)));
+        Assert.Equal(1, ConvertClosingDialogs(foreign, output));
         Assert.False(File.Exists(output));
     }
 }
@@ -184,6 +208,8 @@ public class BookExportTests {
             { "ProgressEditor", new ProgressEditor { Sections = { new ProgressEditor.ProgressSectionOptions { Theme = "red", Value = 50 } } } }
         };
         options.BinarySettings["control_options", null] = Files.Serialize(editors);
+        Field foreign = new Field { Name = "version" };
+        foreign.BinarySettings["control_options", null] = Files.Serialize(new Dictionary<string, object> { { "Version", new Version(1, 2) } });
         Field lookup = new Field { Name = "customer", UniqueID = 12, Size = 40 };
         lookup.Lookup = new Lookup(lookup) { Enabled = true, FilePath = "c.book", TableIndex = 2, LookupKeyField = "id", FilterEnabled = true, AdvanceFilter = "a > 1" };
         lookup.Lookup.FieldMappings["name"] = "customer_name";
@@ -191,16 +217,17 @@ public class BookExportTests {
         Field serial = new Field { Name = "serial", DefaultOptions = new Default { Enabled = true, Data = Files.Serialize(new AutoIncrement { DefaultPattern = "A{0000}", ResetPattern = "yyyy" }) } };
         Field total = new Field { Name = "total", BaseType = FieldBaseType.Number, ExpressionType = ExpressionType.Expression, ExpressionString = "[a]+1", DetailAggregate = new DetailAggregate { DetailTableIndex = 3, FieldName = "amount", Aggregate = AggregateType.Sum } };
 
-        XmlDocument doc = Export(MakeBook(BookOf(TableOf(5, options, lookup, serial, total))), (b, f) => b.ExportFieldType(f));
+        XmlDocument doc = Export(MakeBook(BookOf(TableOf(5, options, lookup, serial, total, foreign))), (b, f) => b.ExportFieldType(f));
 
         XmlNodeList fields = doc.SelectNodes("/root/Fields/Field");
-        Assert.Equal(4, fields.Count);
+        Assert.Equal(5, fields.Count);
         Assert.Equal("11|5|choice|String|0|None||1|StringListEditor", Files.Texts(fields[0], "*[position() <= 9]"));
         Assert.Equal("StringListEditor|Yes|True|Y", Files.Texts(fields[0], "FieldControlOptionsCollection/Editor[Class='StringListEditor']//text()"));
         Assert.Equal("ProgressEditor|red|50", Files.Texts(fields[0], "FieldControlOptionsCollection/Editor[Class='ProgressEditor']//text()"));
         Assert.Equal("1|c.book|2|id|name|customer_name|tel|phone|[tel]|1|a > 1", Files.Texts(fields[1], "*[starts-with(name(), 'FieldLookup')]//text()"));
         Assert.Equal("1|A{0000}|yyyy", Files.Texts(fields[2], "FieldDefaultPatternEnabled|FieldDefaultPattern|FieldResetPattern"));
         Assert.Equal("Number|Expression|[a]+1|3|amount|Sum", Files.Texts(fields[3], "FieldType|FieldExpressionType|FieldExpressionString|*[starts-with(name(), 'FieldAggregate')]"));
+        Assert.Equal("", Files.Texts(fields[4], "FieldControlOptionsCollection/*"));
     }
 
     [Fact]
