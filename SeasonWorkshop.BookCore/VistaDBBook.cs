@@ -63,13 +63,13 @@ namespace SeasonWorkshop.BookCore.VistaDBBook {
         }
 
         /// <summary>
-        /// The settings whose key is like pPattern (SQL LIKE), grouped by key
+        /// The settings whose key is like pPattern, where % stands for any text and every other character for itself, grouped by key
         /// </summary>
         public static Dictionary<string, List<SettingKeyPair>> LoadCustomPatternSettings(BookDB pBookDB, string pPattern) {
             var result = new Dictionary<string, List<SettingKeyPair>>();
             VistaDBCommand sql = pBookDB.GetBookSql(true);
-            sql.CommandText = "select setting_key, string_value, binary_value from book_settings where setting_key like @pattern";
-            sql.Parameters.AddWithValue("@pattern", pPattern);
+            sql.CommandText = "select setting_key, string_value, binary_value from book_settings where setting_key like @pattern escape '\\'";
+            sql.Parameters.AddWithValue("@pattern", pPattern.Replace("_", "\\_"));
             using (IDataReader reader = sql.ExecuteReader()) {
                 while (reader.Read()) {
                     string key = reader.GetString(0);

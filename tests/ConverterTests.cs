@@ -172,11 +172,11 @@ public class BookExportTests {
 
     [Fact]
     public void LayoutListGivesMainLayoutsNamedLayoutsAndDragItems() {
-        Table first = TableOf(0), second = TableOf(1);
+        Table first = TableOf(0), second = TableOf(1), tenth = TableOf(10);
         first.BinarySettings["card_layout", null] = new byte[] { 1 };
         first.BinarySettings["browse_layout", null] = new byte[] { 2 };
         first.BinarySettings["wizard_layout", null] = new byte[] { 3 };
-        Book book = BookOf(first, second);
+        Book book = BookOf(first, second, tenth);
         var items = new List<DragItem> {
             new DragItem { Key = "field.price.0", DataType = "SeasonWorkshop.BookWindows.Layout.FieldItem", LargeImage = new Bitmap(4, 4) },
             new DragItem { Key = "button", DataType = "Button" }
@@ -186,12 +186,13 @@ public class BookExportTests {
         items[0].Parameters.Add(new DragItem.DragItemParameter { Name = "action", Value = 7 });
         book.BinarySettings["DragItemList", null] = Files.Serialize(items);
 
-        XmlDocument doc = Export(MakeBook(book, "insert into book_settings values ('$_layout_0_Mine', 'grid', @p1), ('$_layout_0_Mine', 'card', @p2);", new byte[] { 4 }, new byte[] { 5 }), (b, f) => b.ExportLayoutList(f));
+        XmlDocument doc = Export(MakeBook(book, "insert into book_settings values ('$_layout_0_Mine', 'grid', @p1), ('$_layout_0_Mine', 'card', @p2), ('$_layout_10_Wide', 'grid', @p1);", new byte[] { 4 }, new byte[] { 5 }), (b, f) => b.ExportLayoutList(f));
 
         XmlNodeList mains = doc.SelectNodes("/root/Layouts/MainLayout");
         Assert.Equal("0|AQ==|Ag==|Aw==", Files.Texts(mains[0]));
         Assert.Equal("1", Files.Texts(mains[1]));
         Assert.Equal("Mine|0|BA==|BQ==", Files.Texts(doc.SelectSingleNode("/root/Layouts/Layout")));
+        Assert.Equal("Mine|Wide", Files.Texts(doc, "/root/Layouts/Layout/Name"));
         XmlNodeList dragged = doc.SelectNodes("/root/DragItems/DragItemList/Item");
         Assert.Equal(2, dragged.Count);
         Assert.Equal("field.price|FieldItem|Price|The price|7", Files.Texts(dragged[0], "*[position() <= 5]"));
