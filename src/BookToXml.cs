@@ -126,6 +126,7 @@ namespace Converter21 {
                result = true;
             }
             catch (System.Exception e) {
+               Environment.ExitCode = 1;
             }
          }
 
@@ -302,6 +303,7 @@ namespace Converter21 {
                result = true;
             }
             catch (System.Exception e) {
+               Environment.ExitCode = 1;
             }
          }
 
@@ -366,6 +368,7 @@ namespace Converter21 {
                result = true;
             }
             catch (System.Exception e) {
+               Environment.ExitCode = 1;
             }
          }
 

@@ -257,14 +257,20 @@ public class BookExportTests {
     }
 
     [Fact]
-    public void FailingExportIsLoggedWithExitCodeOne() {
+    public void FailingExportGivesExitCodeOne() {
         string book = MakeBook(BookOf(TableOf(0, new Field { Name = "photo", BaseType = FieldBaseType.Binary })));
         string output = Files.Temp(".xml"), log = Files.Temp(".log");
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Converter21.exe");
+        string[] runs = {
+            string.Format("\"{0}\" \"{1}\" \"{2}\" Book_Image_Gallery \"{3}\"", exe, book, output, log),
+            string.Format("\"{0}\" \"{1}\" \"{2}\" book_layout_list", exe, book, Path.Combine(Files.Temp(""), "layouts.xml"))
+        };
 
-        using (Process run = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" \"{2}\" Book_Image_Gallery \"{3}\"", exe, book, output, log)) { UseShellExecute = false })) {
-            Assert.True(run.WaitForExit(60000));
-            Assert.Equal(1, run.ExitCode);
+        foreach (string arguments in runs) {
+            using (Process run = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false })) {
+                Assert.True(run.WaitForExit(60000));
+                Assert.Equal(1, run.ExitCode);
+            }
         }
         Assert.Matches(@"^\[\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\] \(ver21\) ex:gallery[\s\S]*no such table: table_0", File.ReadAllText(log));
         Assert.False(File.Exists(output));
