@@ -57,6 +57,7 @@ namespace Converter21 {
                   VistaDB.Provider.VistaDBDataAdapter adp = new VistaDB.Provider.VistaDBDataAdapter(query, _BookDB.GetBookSql(true).Connection);
                   DataTable dt = new DataTable();
                   adp.Fill(dt);
+                  adp.Dispose();
 
                   foreach (DataRow dr in dt.Rows) {
                      XmlElement rowNode;
@@ -79,7 +80,7 @@ namespace Converter21 {
                                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter fmt = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                                     fmt.Binder = new SeasonWorkshop.BookCore.BookTypesBinder();
                                     try {
-                                       System.Drawing.Image img = System.Drawing.Image.FromStream(ms);
+                                       using (System.Drawing.Image img = System.Drawing.Image.FromStream(ms)) { }
                                     }
                                     catch (System.Exception) {
                                        ms.Position = 0;

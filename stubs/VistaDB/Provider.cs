@@ -55,7 +55,7 @@ namespace VistaDB.Provider {
         }
     }
 
-    public class VistaDBDataAdapter {
+    public class VistaDBDataAdapter : System.IDisposable {
         private readonly SqliteDataAdapter _Adapter;
 
         public VistaDBDataAdapter(string pQuery, VistaDBConnection pConnection) {
@@ -63,6 +63,10 @@ namespace VistaDB.Provider {
         }
         public int Fill(DataTable pTable) {
             return _Adapter.Fill(pTable);
+        }
+        public void Dispose() {
+            _Adapter.SelectCommand.Dispose();
+            _Adapter.Dispose();
         }
     }
 }
