@@ -180,56 +180,56 @@ namespace Converter21 {
 
                         if (null != collection) {
                            Dictionary<string, object> coll = collection as Dictionary<string, object>;
-                           foreach (string obj in coll.Keys) {
+                           foreach (string className in coll.Keys) {
                               string fieldValue = "";
 
                               XmlElement optionsNode;
                               optionsNode = Converter.AddElementString("Editor", "", controlOptions);
-                              Converter.AddElementString("Class", obj, optionsNode);
+                              Converter.AddElementString("Class", className, optionsNode);
 
-                              foreach (System.Reflection.PropertyInfo p in coll[obj].GetType().GetProperties()) {
+                              foreach (System.Reflection.PropertyInfo p in coll[className].GetType().GetProperties()) {
                                  if (0 == string.Compare("Options", p.Name, true)) {
                                     XmlElement controlNodeVal;
                                     controlNodeVal = Converter.AddElementString(p.Name, "", optionsNode);
 
-                                    System.Collections.Generic.List<SeasonWorkshop.BookWindows.Editor.String.StringListOption> result1 = p.GetValue(coll[obj], null) as System.Collections.Generic.List<SeasonWorkshop.BookWindows.Editor.String.StringListOption>;
-                                    foreach (SeasonWorkshop.BookWindows.Editor.String.StringListOption i in result1) {
+                                    List<SeasonWorkshop.BookWindows.Editor.String.StringListOption> options = p.GetValue(coll[className], null) as List<SeasonWorkshop.BookWindows.Editor.String.StringListOption>;
+                                    foreach (SeasonWorkshop.BookWindows.Editor.String.StringListOption option in options) {
                                        XmlElement itemNode;
                                        itemNode = Converter.AddElementString("Item", "", controlNodeVal);
-                                       Converter.AddElementString("Caption", i.Caption, itemNode);
-                                       Converter.AddElementString("Checked", i.Checked.ToString(), itemNode);
-                                       Converter.AddElementString("Value", i.Value, itemNode);
+                                       Converter.AddElementString("Caption", option.Caption, itemNode);
+                                       Converter.AddElementString("Checked", option.Checked.ToString(), itemNode);
+                                       Converter.AddElementString("Value", option.Value, itemNode);
                                     }
                                  }
                                  else if (0 == string.Compare("Sections", p.Name, true)) {
                                     XmlElement controlNodeVal;
                                     controlNodeVal = Converter.AddElementString(p.Name, "", optionsNode);
 
-                                    List<SeasonWorkshop.BookWindows.Editor.Number.ProgressEditor.ProgressSectionOptions> result1 = p.GetValue(coll[obj], null) as List<SeasonWorkshop.BookWindows.Editor.Number.ProgressEditor.ProgressSectionOptions>;
-                                    foreach (SeasonWorkshop.BookWindows.Editor.Number.ProgressEditor.ProgressSectionOptions i in result1) {
+                                    List<SeasonWorkshop.BookWindows.Editor.Number.ProgressEditor.ProgressSectionOptions> sections = p.GetValue(coll[className], null) as List<SeasonWorkshop.BookWindows.Editor.Number.ProgressEditor.ProgressSectionOptions>;
+                                    foreach (SeasonWorkshop.BookWindows.Editor.Number.ProgressEditor.ProgressSectionOptions section in sections) {
                                        XmlElement itemNode;
                                        itemNode = Converter.AddElementString("Item", "", controlNodeVal);
-                                       Converter.AddElementString("Theme", i.Theme, itemNode);
-                                       Converter.AddElementString("Value", i.Value.ToString(), itemNode);
+                                       Converter.AddElementString("Theme", section.Theme, itemNode);
+                                       Converter.AddElementString("Value", section.Value.ToString(), itemNode);
                                     }
                                  }
                                  else {
-                                    object val1 = p.GetValue(coll[obj], null);
-                                    if (null == val1) {
+                                    object value = p.GetValue(coll[className], null);
+                                    if (null == value) {
                                        XmlElement controlNodeVal;
                                        controlNodeVal = Converter.AddElementString(p.Name, "", optionsNode);
                                     }
-                                    else if (val1 is System.Drawing.Image) {
-                                       using (MemoryStream ms1 = new MemoryStream(1024)) {
-                                          fmt.Serialize(ms1, val1);
-                                          fieldValue = System.Convert.ToBase64String(ms1.ToArray());
+                                    else if (value is System.Drawing.Image) {
+                                       using (MemoryStream imageStream = new MemoryStream(1024)) {
+                                          fmt.Serialize(imageStream, value);
+                                          fieldValue = System.Convert.ToBase64String(imageStream.ToArray());
 
                                           XmlElement controlNodeVal;
                                           controlNodeVal = Converter.AddElementString(p.Name, fieldValue, optionsNode);
                                        }
                                     }
                                     else {
-                                       fieldValue = val1.ToString();
+                                       fieldValue = value.ToString();
 
                                        XmlElement controlNodeVal;
                                        controlNodeVal = Converter.AddElementString(p.Name, fieldValue, optionsNode);
