@@ -426,10 +426,10 @@ namespace Converter21 {
                         if (ldata != null) lbase64 = System.Convert.ToBase64String(ldata);
                      }
                      if (item.SmallImage != null) {
-                        byte[] ldata;
-                        ldata = ConvertFromImage(item.SmallImage);
+                        byte[] sdata;
+                        sdata = ConvertFromImage(item.SmallImage);
 
-                        if (ldata != null) sbase64 = System.Convert.ToBase64String(ldata);
+                        if (sdata != null) sbase64 = System.Convert.ToBase64String(sdata);
                      }
                      Converter.AddElementString("LargeImage", lbase64, itemNode);
                      Converter.AddElementString("SmallImage", sbase64, itemNode);
