@@ -120,18 +120,16 @@ namespace Converter21 {
         }
         private XmlElement ConvertViewObject(byte[] pByte, XmlDocument pDocument) {
             XmlElement root = null;
-            object o = Deserialize(pByte);
-            SeasonWorkshop.BookWindows.BookItem.View.View vo = o as SeasonWorkshop.BookWindows.BookItem.View.View;
+            SeasonWorkshop.BookWindows.BookItem.View.View vo = Deserialize(pByte) as SeasonWorkshop.BookWindows.BookItem.View.View;
             if (vo != null && vo.Data != null) {
-                object o2 = Deserialize(vo.Data);
-                SeasonWorkshop.BookCore.Book.View.View v2 = o2 as SeasonWorkshop.BookCore.Book.View.View;
-                if (v2.TableView != null) {
-                    root = AddElementString("TableIndex", v2.TableView.TableIndex.ToString(), pDocument.DocumentElement);
+                SeasonWorkshop.BookCore.Book.View.View view = Deserialize(vo.Data) as SeasonWorkshop.BookCore.Book.View.View;
+                if (view.TableView != null) {
+                    root = AddElementString("TableIndex", view.TableView.TableIndex.ToString(), pDocument.DocumentElement);
 
                     XmlElement subRoot = AddElementString("FieldLists", "", pDocument.DocumentElement);
 
-                    foreach (string key in v2.TableView.Fields.Keys) {
-                        FieldView fv = v2.TableView.Fields[key];
+                    foreach (string key in view.TableView.Fields.Keys) {
+                        FieldView fv = view.TableView.Fields[key];
                         if (fv.Visible) {
                             root = AddElementString("FieldList", "", subRoot);
 
@@ -150,9 +148,8 @@ namespace Converter21 {
         private XmlElement ConvertChartObject(byte[] pByte, XmlDocument pDocument) {
             XmlElement root = null;
 
-            object o = Deserialize(pByte);
             // 接出 Chart物件
-            SeasonWorkshop.BookWindows.BookItem.Chart.Chart c = o as SeasonWorkshop.BookWindows.BookItem.Chart.Chart;
+            SeasonWorkshop.BookWindows.BookItem.Chart.Chart c = Deserialize(pByte) as SeasonWorkshop.BookWindows.BookItem.Chart.Chart;
 
             if (c != null && c.Data != null) {
                 ChartData d = c.Deserialize(c.Data) as ChartData;
@@ -166,8 +163,7 @@ namespace Converter21 {
         }
         private XmlElement ConvertReportObject(byte[] pByte, XmlDocument pDocument) {
             XmlElement root = null;
-            object o = Deserialize(pByte);
-            Report r = o as Report;
+            Report r = Deserialize(pByte) as Report;
             if (r != null && r.Data != null) {
                 ReportData rd = r.Deserialize(r.Data) as ReportData;
                 if (rd != null && rd.Report != null) {
@@ -181,11 +177,9 @@ namespace Converter21 {
         private XmlElement ConvertScheduleObject(byte[] pByte, XmlDocument pDocument) {
             XmlElement root = null;
 
-            object o = Deserialize(pByte);
-            Schedule s = o as Schedule;
+            Schedule s = Deserialize(pByte) as Schedule;
             if (s != null && s.Data != null) {
-                object o2 = Deserialize(s.Data);
-                ScheduleData sd = o2 as ScheduleData;
+                ScheduleData sd = Deserialize(s.Data) as ScheduleData;
 
                 if (sd != null) {
                     root = AddElementString("GUID", sd.GUID.ToString(), pDocument.DocumentElement);
@@ -264,9 +258,7 @@ namespace Converter21 {
 
                 BinaryFormatter bf = new BinaryFormatter();
                 bf.Binder = new BookTypesBinder();
-                object o = bf.Deserialize(ms);
-
-                return o;
+                return bf.Deserialize(ms);
             }
         }
     }
